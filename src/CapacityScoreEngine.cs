@@ -122,7 +122,7 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
 
 					// The capacity score type selects the mode: pipe velocity against a target, or
 					// pipe headloss gradient.
-					bool scoreForSuboptimalVelocity = (int)capacityScoreField.GetValue(this.MainScoreID) == (int)CapacityScore.SuboptimalVelocityScore;
+					bool scoreForSuboptimalVelocity = (int)capacityScoreField.GetValue(this.MainScoreID) == (int)CapacityScoreType.Velocity;
 					if (scoreForSuboptimalVelocity)
 					{
 						// The target is 0 when the fire flow alternative does not use extended

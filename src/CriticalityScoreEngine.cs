@@ -323,18 +323,18 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
                                             // division by zero happens.
                                             score = criticalityScore / maxConsequence;
                                         }
-                                        output.AddScore(PipeAssetPlannerResults.CriticalityScoreAspectID, pipeResults.Key, new PipeAssetPlannerResults(FieldType.RawScore, Unit.PercentPercent.ConvertFrom(criticalityScore, Unit.UnitlessPercent)));
+                                        output.AddScore(PipeAssetPlannerConstants.CriticalityAspectiD, pipeResults.Key, new PipeAssetPlannerResults(FieldType.RawScore, Unit.PercentPercent.ConvertFrom(criticalityScore, Unit.UnitlessPercent)));
                                         // Inside this branch the map value is always true, so the
                                         // selected pipe always gets the full weight here.
-                                        output.AddScore(PipeAssetPlannerResults.CriticalityScoreAspectID, pipeResults.Key, new PipeAssetPlannerResults(FieldType.Weight, (pipeIDMap[pipeResults.Key] ? weight : 0.0)));
-                                        output.AddScore(PipeAssetPlannerResults.CriticalityScoreAspectID, pipeResults.Key, new PipeAssetPlannerResults(FieldType.Score, Unit.PercentPercent.ConvertFrom(score, Unit.UnitlessPercent)));
+                                        output.AddScore(PipeAssetPlannerConstants.CriticalityAspectiD, pipeResults.Key, new PipeAssetPlannerResults(FieldType.Weight, (pipeIDMap[pipeResults.Key] ? weight : 0.0)));
+                                        output.AddScore(PipeAssetPlannerConstants.CriticalityAspectiD, pipeResults.Key, new PipeAssetPlannerResults(FieldType.Score, Unit.PercentPercent.ConvertFrom(score, Unit.UnitlessPercent)));
                                     }
                                 }
                                 else
                                 {
-                                    output.AddScore(PipeAssetPlannerResults.CriticalityScoreAspectID, pipeResults.Key, new PipeAssetPlannerResults(FieldType.RawScore, Double.NaN));
-                                    output.AddScore(PipeAssetPlannerResults.CriticalityScoreAspectID, pipeResults.Key, new PipeAssetPlannerResults(FieldType.Weight, Double.NaN));
-                                    output.AddScore(PipeAssetPlannerResults.CriticalityScoreAspectID, pipeResults.Key, new PipeAssetPlannerResults(FieldType.Score, Double.NaN));
+                                    output.AddScore(PipeAssetPlannerConstants.CriticalityAspectiD, pipeResults.Key, new PipeAssetPlannerResults(FieldType.RawScore, Double.NaN));
+                                    output.AddScore(PipeAssetPlannerConstants.CriticalityAspectiD, pipeResults.Key, new PipeAssetPlannerResults(FieldType.Weight, Double.NaN));
+                                    output.AddScore(PipeAssetPlannerConstants.CriticalityAspectiD, pipeResults.Key, new PipeAssetPlannerResults(FieldType.Score, Double.NaN));
                                 }
 
                                 ProgressIndicator.IncrementStep();
@@ -473,7 +473,7 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
             {
                 criticalityResultsDictionary.Add(result.Key, Unit.PercentPercent.ConvertFrom(result.Value, Unit.UnitlessPercent));
             }
-            ComputeScaledScore(PipeAssetPlannerResults.CriticalityScoreAspectID, 
+            ComputeScaledScore(PipeAssetPlannerConstants.CriticalityAspectiD, 
                                 weight, 
                                 pipeIDs, 
                                 criticalityResultsDictionary, 

@@ -70,7 +70,7 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
             }
 
             // Create a result storage element.
-            IMainScoreResultsHeader resultsHeader = new PipeAssetPlannerResultsHeaderStorageElement(Constants.DefaultStorageElementIDs.ResultsHeaderID, Constants.FileSizes.DefaultResultsFileSize);
+            IMainScoreResultsHeader resultsHeader = new PipeAssetPlannerResultsHeaderStorageElement(StringLibrary.MainScoreResultsHeader, Constants.DefaultStorageElementIDs.ResultsHeaderID);
             IMainScoreResultsStorageElement output = new PipeAssetPlannerResultsStorageElement(DomainDataSet, representativeScenarioID, resultsHeader);
 
             IField scenarioNameField = DomainDataSet.FieldManager.ModelingElementField(FieldNames.Element.Label, ModelingElementType.Scenario, 0);
@@ -208,7 +208,7 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
                                         isAspectSummaryCalcuated = scoreEngine.HasResults(scenarioID);
                                         if (!isAspectSummaryCalcuated)
                                         {
-                                            if (aspectTypeID != (int) MainScoreAspectTypeID.AspectHydraulicRisk)
+                                            if (aspectTypeID != (int) PipeAssetPlannerConstants.HydraulicRiskAspectID)
                                             {
                                                 notification = new CalculationUserNotification((int) ErrorCode.TransientModelError, NotificationLevel.Error,
                                                     MessageTokens.ErrorID.ScoreEngineAspectScenarioNoresults, MessageTokens.Context.MainScoreValidation, mainScoreID, string.Empty,
@@ -218,7 +218,7 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
                                             {
                                                 notification = new CalculationUserNotification((int) ErrorCode.TransientModelError, NotificationLevel.Error,
                                                     MessageTokens.ErrorID.HydraulicRiskResultsNotAvailable, MessageTokens.Context.MainScoreValidation, mainScoreID, string.Empty,
-                                                    scenarioID, new object[] {GetAspectLabel(aspectTypeID), GetAspectLabel((int)MainScoreAspectTypeID.AspectCriticality), GetAspectLabel((int)MainScoreAspectTypeID.AspectPipeBreak)},
+                                                    scenarioID, new object[] {GetAspectLabel(aspectTypeID), GetAspectLabel((int)PipeAssetPlannerConstants.CriticalityAspectiD), GetAspectLabel((int)PipeAssetPlannerConstants.PipeBreakAspectID)},
                                                     new Unit[] { Unit.None, Unit.None, Unit.None}, new string[3], -1);
                                             }
                                             if (!isValidating)
@@ -257,7 +257,7 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
                                     // calculation path would raise as fatal.
                                     if (!computeScenario && !scoreEngine.HasResults(scenarioID))
                                     {
-                                        if (aspectTypeID != (int)MainScoreAspectTypeID.AspectHydraulicRisk)
+                                        if (aspectTypeID != (int)PipeAssetPlannerConstants.HydraulicRiskAspectID)
                                         {
                                             notification = new CalculationUserNotification((int)ErrorCode.TransientModelError, NotificationLevel.Error,
                                                 MessageTokens.ErrorID.ScoreEngineAspectScenarioNoresults, MessageTokens.Context.MainScoreValidation, mainScoreID, string.Empty,
@@ -267,7 +267,7 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
                                         {
                                             notification = new CalculationUserNotification((int)ErrorCode.TransientModelError, NotificationLevel.Error,
                                                 MessageTokens.ErrorID.HydraulicRiskResultsNotAvailable, MessageTokens.Context.MainScoreValidation, mainScoreID, string.Empty,
-                                                scenarioID, new object[] { GetAspectLabel(aspectTypeID), GetAspectLabel((int)MainScoreAspectTypeID.AspectCriticality), GetAspectLabel((int)MainScoreAspectTypeID.AspectPipeBreak) },
+                                                scenarioID, new object[] { GetAspectLabel(aspectTypeID), GetAspectLabel((int)PipeAssetPlannerConstants.CriticalityAspectiD), GetAspectLabel((int)PipeAssetPlannerConstants.PipeBreakAspectID) },
                                                 new Unit[] { Unit.None, Unit.None, Unit.None }, new string[3] , -1);
                                         }
                                         validation.Add(notification);
@@ -296,10 +296,10 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
                 // Now compute the totals
                 foreach (KeyValuePair<int, double> pipeTotalScore in pipeTotalScoreResults)
                 {
-                    output.AddScore((int)MainScoreAspectTypeID.AspectAllAspects, pipeTotalScore.Key, new PipeAssetPlannerResults(FieldType.RawScore, double.NaN));
-                    output.AddScore((int)MainScoreAspectTypeID.AspectAllAspects, pipeTotalScore.Key, new PipeAssetPlannerResults(FieldType.Weight, double.NaN));
-                    output.AddScore((int)MainScoreAspectTypeID.AspectAllAspects, pipeTotalScore.Key, new PipeAssetPlannerResults(FieldType.Score, double.NaN));
-                    output.AddScore((int)MainScoreAspectTypeID.AspectAllAspects, pipeTotalScore.Key, new PipeAssetPlannerResults(FieldType.TotalScore, pipeTotalScore.Value));
+                    output.AddScore((int)PipeAssetPlannerConstants.TotalPipeScore, pipeTotalScore.Key, new PipeAssetPlannerResults(FieldType.RawScore, double.NaN));
+                    output.AddScore((int)PipeAssetPlannerConstants.TotalPipeScore, pipeTotalScore.Key, new PipeAssetPlannerResults(FieldType.Weight, double.NaN));
+                    output.AddScore((int)PipeAssetPlannerConstants.TotalPipeScore, pipeTotalScore.Key, new PipeAssetPlannerResults(FieldType.Score, double.NaN));
+                    output.AddScore((int)PipeAssetPlannerConstants.TotalPipeScore, pipeTotalScore.Key, new PipeAssetPlannerResults(FieldType.TotalScore, pipeTotalScore.Value));
                 }
 
                 // The sum is rounded to 8 decimals and accepted within 0.01 of one. For example,
@@ -552,13 +552,13 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
         {
             switch (aspectID)
             {
-                case (int)MainScoreAspectTypeID.AspectPipeBreak:
+                case (int)PipeAssetPlannerConstants.PipeBreakAspectID:
                     return new PipeBreakScoreEngine(mainScoreID, DomainDataSet, ProgressIndicator);
-                case (int)MainScoreAspectTypeID.AspectCriticality:
+                case (int)PipeAssetPlannerConstants.CriticalityAspectiD:
                     return new CriticalityScoreEngine(mainScoreID, DomainDataSet, ProgressIndicator);
-                case (int)MainScoreAspectTypeID.AspectCapacity:
+                case (int)PipeAssetPlannerConstants.CapacityAspectID:
                     return new CapacityScoreEngine(mainScoreID, DomainDataSet, ProgressIndicator);
-                case (int)MainScoreAspectTypeID.AspectHydraulicRisk:
+                case (int)PipeAssetPlannerConstants.HydraulicRiskAspectID:
                     return new HydraulicRiskScoreEngine(mainScoreID, DomainDataSet, ProgressIndicator);
             }
 
@@ -583,16 +583,16 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
         {
            switch (aspectID)
            {
-               case ((int)MainScoreAspectTypeID.AspectPipeBreak):
+               case ((int)PipeAssetPlannerConstants.PipeBreakAspectID):
                    return TextManager.Current[StringLibrary.PipeBreakMainScore];
 
-               case ((int)MainScoreAspectTypeID.AspectCriticality):
+               case ((int)PipeAssetPlannerConstants.CriticalityAspectiD):
                    return TextManager.Current[StringLibrary.CriticalityMainScore];
 
-               case ((int)MainScoreAspectTypeID.AspectCapacity):
+               case ((int)PipeAssetPlannerConstants.CapacityAspectID):
                    return TextManager.Current[StringLibrary.CapacityMainScore];
 
-               case ((int)MainScoreAspectTypeID.AspectHydraulicRisk):
+               case ((int)PipeAssetPlannerConstants.HydraulicRiskAspectID):
                    return TextManager.Current[StringLibrary.HydraulicMainScore];
            }
 
