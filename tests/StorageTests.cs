@@ -8,6 +8,7 @@ using Syrofen.Support.Support;
 using Syrofen.Support.User;
 using Syrofen.Water.PipeRenewalPlanner.Calculations.Library;
 using Syrofen.Water.PipeRenewalPlanner.Calculations.Output;
+using Syrofen.Water.PipeRenewalPlanner.Example;
 using Xunit;
 
 namespace Syrofen.Water.PipeRenewalPlanner.Calculations.Tests
@@ -56,7 +57,7 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations.Tests
         [Fact]
         public void ReadsOnePipeValueAt()
         {
-            IMainScoreResultsStorageElement results = ResultFile.Read(m_fileName, ScenarioID, request =>
+            IMainScoreResultsStorageElement results = MainScoreFile.Read(m_fileName, ScenarioID, request =>
             {
                 request.GetValueType = GetValueReadType.GetValueAt;
                 request.AspectTypeID = PipeAssetPlannerConstants.PipeBreakAspectID;
@@ -71,15 +72,15 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations.Tests
         public void ReadsAnAspectFieldForAllPipes()
         {
             Assert.Equal(new Dictionary<int, double> { { 1, 0.5 }, { 2, 2.0 } },
-                ResultFile.Values(m_fileName, ScenarioID, PipeAssetPlannerConstants.PipeBreakAspectID, FieldType.RawScore));
+                MainScoreFile.Values(m_fileName, ScenarioID, PipeAssetPlannerConstants.PipeBreakAspectID, FieldType.RawScore));
             Assert.Equal(new Dictionary<int, double> { { 1, 10 }, { 2, 40 } },
-                ResultFile.Values(m_fileName, ScenarioID, PipeAssetPlannerConstants.TotalPipeScore, FieldType.TotalScore));
+                MainScoreFile.Values(m_fileName, ScenarioID, PipeAssetPlannerConstants.TotalPipeScore, FieldType.TotalScore));
         }
 
         [Fact]
         public void ReadsChosenPipesWithNaNForUnknownOnes()
         {
-            IMainScoreResultsStorageElement results = ResultFile.Read(m_fileName, ScenarioID, request =>
+            IMainScoreResultsStorageElement results = MainScoreFile.Read(m_fileName, ScenarioID, request =>
             {
                 request.GetValueType = GetValueReadType.GetValuesForElementIDs;
                 request.AspectTypeID = PipeAssetPlannerConstants.PipeBreakAspectID;
@@ -93,7 +94,7 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations.Tests
         [Fact]
         public void UnknownPipeValueAtIsNaN()
         {
-            IMainScoreResultsStorageElement results = ResultFile.Read(m_fileName, ScenarioID, request =>
+            IMainScoreResultsStorageElement results = MainScoreFile.Read(m_fileName, ScenarioID, request =>
             {
                 request.GetValueType = GetValueReadType.GetValueAt;
                 request.AspectTypeID = PipeAssetPlannerConstants.PipeBreakAspectID;
@@ -106,7 +107,7 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations.Tests
         [Fact]
         public void HeaderGivesTheStatisticsStoredAtWrite()
         {
-            IMainScoreResultsHeader header = ResultFile.Read(m_fileName, ScenarioID, request => { }).Header;
+            IMainScoreResultsHeader header = MainScoreFile.Read(m_fileName, ScenarioID, request => { }).Header;
 
             Assert.True(header.IsRead);
             Assert.Equal(25, header.StatisticFor(PipeAssetPlannerConstants.PipeBreakAspectID, StatisticType.Minimum, FieldType.Score));

@@ -4,13 +4,13 @@ using Syrofen.Water.PipeRenewalPlanner.Calculations;
 using Syrofen.Water.PipeRenewalPlanner.Calculations.Library;
 using Syrofen.Water.PipeRenewalPlanner.Calculations.Output;
 
-namespace Syrofen.Water.PipeRenewalPlanner.Calculations.Tests
+namespace Syrofen.Water.PipeRenewalPlanner.Example
 {
     /// <summary>
     /// Reads a main score result file as the platform does: a header and a results element
     /// built as the runner builds them, with the read asked for set on the results element.
     /// </summary>
-    internal static class ResultFile
+    public static class MainScoreFile
     {
         public static IMainScoreResultsStorageElement Read(string fileName, int representativeScenarioID, Action<IMainScoreResultsStorageElement> request)
         {
