@@ -270,7 +270,12 @@ namespace Syrofen.Domain
             return m_dataSet.Elements.TryGetValue(id, out element) && element.Type == m_type;
         }
 
-        public IModelingElement Element(int id) { return m_dataSet.Elements[id]; }
+        /// <summary>The element, or null when there is none with that ID.</summary>
+        public IModelingElement Element(int id)
+        {
+            ModelElement element;
+            return m_dataSet.Elements.TryGetValue(id, out element) ? element : null;
+        }
 
         /// <summary>The elements (or the given IDs of this type, in their order) for which every filter holds.</summary>
         public HmIDCollection SelectElementIDs(SortContextCollection sorts, FilterContextCollection filters)
