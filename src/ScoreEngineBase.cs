@@ -293,12 +293,12 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
                   }
 
                   // A value above every row, or one that matches none, takes the above-range score
-                  // of this main score.
+                  // of this main score, or of the user-defined aspect (a positive ID) on its own field.
                   if ( isFound == false )
                   {
                      //If the above criteria fails to determine the score for a pipe,
                      //we will assign the score for the "Any" value.  
-                     double anyScore = aboveRangeScoreField.GetDoubleValue( MainScoreID );
+                     double anyScore = aboveRangeScoreField.GetDoubleValue( aspectTypeID > 0 ? aspectTypeID : MainScoreID );
                      if ( ( compareValue is double ) && ( aspectTypeID < 0 ) )
                      {
                         anyScore = ( double ) compareValue;
@@ -313,7 +313,7 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
                      output.AddScore( aspectTypeID,
                                        pipeID,
                                        new PipeAssetPlannerResults( FieldType.Score,
-                                                                     aboveRangeScoreField.GetDoubleValue( MainScoreID ) ) );
+                                                                     aboveRangeScoreField.GetDoubleValue( aspectTypeID > 0 ? aspectTypeID : MainScoreID ) ) );
                   }
                }
                else //Set Calculation to NaN
