@@ -51,7 +51,12 @@ namespace Syrofen.Domain
         public ICollection<int> EngineIDs(string list, string engineName)
         {
             HashSet<int> ids;
-            return EngineLists.TryGetValue(list + "/" + engineName, out ids) ? ids : new HashSet<int>();
+            if (!EngineLists.TryGetValue(list + "/" + engineName, out ids))
+            {
+                ids = new HashSet<int>();
+                EngineLists.Add(list + "/" + engineName, ids);
+            }
+            return ids;
         }
 
         public object FieldValue(int id, string name)
