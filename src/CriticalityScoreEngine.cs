@@ -44,9 +44,9 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
             ISupportElementManager criticalityStudyElementManager = DomainDataSet.SupportElementManager(SegmentationScenarioElementType);
             bool hasResults = false;
 
-            // Results are checked only when exactly one element of this type exists. Otherwise the
-            // method reports no results.
-            if (criticalityStudyElementManager.Count == 1)
+            // Results are checked only when an element of this type exists. Otherwise the method
+            // reports no results.
+            if (criticalityStudyElementManager.Count > 0)
             {
                 int criticalityStudyID = criticalityStudyElementManager.ElementIDs()[0];
                 int criticalityStudyIDForScenario = GetCriticalityStudyId(scenarioID);
@@ -210,11 +210,6 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
                         IUnitizedField stubLengthField = DomainDataSet.FieldManager.SupportElementField("IgnoreShortStubsType_StubLength", "MainScore") as IUnitizedField;
                         stubLengthField.WorkingUnitIndex = UnitConversionManager.UnitIndex.Feet;
 
-                        ISupportElementManager studyScenarioElementManager = DomainDataSet.SupportElementManager(ElementTypes.CriticalityStudy);
-                        // The first criticality study ID supplies the key for the
-                        // largest-shortfall lookup.
-                        int studyID = studyScenarioElementManager.ElementIDs()[0];
-
                         IResultNonTimeVariantField systemShortfallResultField = DomainDataSet.ScenarioManager.ResultField("HmiScenarioResultRecord_CritSysShortfallPercent", "CriticalityNumericalEngine") as IResultNonTimeVariantField;
                         ((IUnitizedField)systemShortfallResultField).WorkingUnitIndex = UnitConversionManager.UnitIndex.UnitlessPercent;
 
@@ -284,7 +279,7 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
                         // This is the largest system shortfall across all segments and the basis
                         // for relative scores. It is read in unitless percent, the same unit as
                         // the per-segment shortfalls.
-                        double maxConsequence = (double)((IResultNonTimeVariantField)criticalityEngineMainScenarioResultField).GetValue(studyID, criticalityStudyID);
+                        double maxConsequence = (double)((IResultNonTimeVariantField)criticalityEngineMainScenarioResultField).GetValue(scenarioID, criticalityStudyID);
 
                         ProgressIndicator.AddTask(TextManager.Current["CriticalityScoreEngine_ComputeScores"]);
                         ProgressIndicator.IncrementTask();
@@ -499,14 +494,11 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
             scenarioSelectionSet.Add(DomainDataSet.ScenarioManager.Element(scenarioID));
 
             // compute segmentation
-            ISupportElementManager criticalityStudyElementManager = DomainDataSet.SupportElementManager(ElementTypes.CriticalityStudy);
-            int criticalityStudyID = criticalityStudyElementManager.ElementIDs()[0];
-
             int criticalityStudyIDForScenario = GetCriticalityStudyId(scenarioID);
 
             bool success = false;
             ActiveNumericalEngine = DomainDataSet.NumericalEngine("SegmentationEngine");
-            ((SegmentationNumericalEngineBase)ActiveNumericalEngine).CriticalityStudyId = criticalityStudyID;
+            ((SegmentationNumericalEngineBase)ActiveNumericalEngine).CriticalityStudyId = criticalityStudyIDForScenario;
             // Existing segmentation results are reused, so the segmentation step only runs when it
             // is needed.
             if (!ActiveNumericalEngine.ResultDataConnection.HasResults(criticalityStudyIDForScenario))
@@ -554,14 +546,14 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
                     int activeScenarioID = DomainDataSet.ScenarioManager.ActiveScenarioID;
                     DomainDataSet.ScenarioManager.ActiveScenarioID = scenarioID;
                     ActiveNumericalEngine = DomainDataSet.NumericalEngine("CriticalityNumericalEngine");
-                    ((CriticalityNumericalEngine)ActiveNumericalEngine).CriticalityStudyId = criticalityStudyID;
+                    ((CriticalityNumericalEngine)ActiveNumericalEngine).CriticalityStudyId = criticalityStudyIDForScenario;
                     ((CriticalityNumericalEngine)ActiveNumericalEngine).CalculationStepStarted += new EventHandler(CriticalityScoreEngine_CalculationStepStarted);
                     ActiveNumericalEngine.CalculationStepProgress += new CalculationStepProgressEventHandler(ActiveNumericalEngine_CalculationStepProgress);
 
                     try
                     {
-                        ActiveNumericalEngine.ResultDataConnection.Close(criticalityStudyID);
-                        ActiveNumericalEngine.ResultDataConnection.Deactivate(criticalityStudyID);
+                        ActiveNumericalEngine.ResultDataConnection.Close(criticalityStudyIDForScenario);
+                        ActiveNumericalEngine.ResultDataConnection.Deactivate(criticalityStudyIDForScenario);
                         ActiveNumericalEngine.Run(scenarioSelectionSet);
                         success = true;
                     }
@@ -575,7 +567,7 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
                     {
                         ((CriticalityNumericalEngine)ActiveNumericalEngine).CalculationStepStarted -= new EventHandler(CriticalityScoreEngine_CalculationStepStarted);
                         ActiveNumericalEngine.CalculationStepProgress -= new CalculationStepProgressEventHandler(ActiveNumericalEngine_CalculationStepProgress);
-                        ActiveNumericalEngine.ResultDataConnection.Close(scenarioID);
+                        ActiveNumericalEngine.ResultDataConnection.Close(criticalityStudyIDForScenario);
                         // This is reset so that the next criticality run starts a fresh progress
                         // task.
                         m_boolTaskStarted = false;

@@ -197,13 +197,12 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
 				criticalityScoreEngine = new CriticalityScoreEngine(-2, DomainDataSet, ProgressIndicator);
 				pipeBreakScoreEngine = new PipeBreakScoreEngine(-1, DomainDataSet, ProgressIndicator);
 
-				// HasResults is called with the outer scenario ID, while computation uses each
-				// aspect's own scenario index.
-				if (!criticalityScoreEngine.HasResults(scenarioID))
+				// Each aspect's results are checked and computed for its own scenario.
+				if (!criticalityScoreEngine.HasResults(scenarioIndex2))
 				{
 					criticalityScoreEngine.ComputeAspectScenario(-2, scenarioIndex2, scenarioLabel2);
 				}
-				if (!pipeBreakScoreEngine.HasResults(scenarioID))
+				if (!pipeBreakScoreEngine.HasResults(scenarioIndex1))
 				{
 					pipeBreakScoreEngine.ComputeAspectScenario(-1, scenarioIndex1, scenarioLabel1);
 				}

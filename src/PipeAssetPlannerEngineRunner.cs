@@ -76,7 +76,7 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
             IField scenarioNameField = DomainDataSet.FieldManager.ModelingElementField(FieldNames.Element.Label, ModelingElementType.Scenario, 0);
             List<IUserNotification> validation = new List<IUserNotification>();
             HmIDCollection pipdIDs = null;
-            bool isProperlyCalcuated = true;
+            bool isProperlyCalcuated = false;
             try
             {
                 pipdIDs = GetActivePipdIDs();
@@ -119,7 +119,7 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
 
                 Dictionary<Pair, bool> aspectSummaryCalcuated = new Dictionary<Pair,bool>(cflm.Count);
                 // When validating, one task spans all rows, including unused ones, and is ended
-                // inside every loop iteration's finally block.
+                // after the loop.
                 if (isValidating)
                 {
                     ProgressIndicator.AddTask(TextManager.Current[StringLibrary.ScoreEngineValidating]);
@@ -166,8 +166,7 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
                             if (scoreEngine == null)
                             {
                                 // A continue from inside this using block still runs the outer
-                                // finally block, so the scenario is restored and, when validating,
-                                // EndTask is called.
+                                // finally block, so the scenario is restored.
                                 continue;
                             }
 
@@ -286,11 +285,11 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
                     finally
                     {
                         DomainDataSet.ScenarioManager.ActiveScenarioID = originalScenarioID;
-                        if (isValidating)
-                        {
-                            ProgressIndicator.EndTask();
-                        }
                     }
+                }
+                if (isValidating)
+                {
+                    ProgressIndicator.EndTask();
                 }
 
                 // Now compute the totals
@@ -311,11 +310,12 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
                         MessageTokens.ErrorID.TotalWeightDoesNotEqualOne, MessageTokens.Context.MainScoreValidation, mainScoreID, string.Empty, representativeScenarioID);
                     validation.Add(notification);
                 }
+                isProperlyCalcuated = true;
             }
             catch (EngineFatalErrorException)
             {
-                // Only a real run rethrows. The flag cleared here keeps the finally block from
-                // writing partial results.
+                // Only a real run rethrows. The flag, set only when the run got to its end, keeps
+                // the finally block from writing partial results.
                 if (!isValidating)
                 {
                     isProperlyCalcuated = false;

@@ -99,6 +99,9 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations.Tests
             model.Run(false);
 
             Assert.Equal(new[] { segmentationRuns, 1 }, runs);
+            // The engines run for the scenario's own study 40, not study 39, the first in the model.
+            Assert.True(model.DataSet.NumericalEngine("SegmentationEngine").ResultDataConnection.HasResults(40));
+            Assert.True(model.DataSet.NumericalEngine("CriticalityNumericalEngine").ResultDataConnection.HasResults(40));
             Assert.Equal(80, model.Stored(PipeAssetPlannerConstants.CriticalityAspectiD, FieldType.Score)[2]);
         }
     }

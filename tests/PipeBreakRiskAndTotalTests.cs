@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using Syrofen.Calculations.Support;
@@ -34,6 +35,18 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations.Tests
 
             Assert.True(TestModel.Has(notifications, "TotalWeightDoesNotEqualOne"));
             Assert.True(File.Exists(model.ResultFileName));
+        }
+
+        [Fact]
+        public void AnErrorPartWayWritesNoFile()
+        {
+            TestModel model = new TestModel();
+            model.UseOnly(0, 1);
+            model.DataSet.Results.Remove("HmiScenarioResultRecord_CritLargestSysShortfallPercent");
+
+            Assert.ThrowsAny<Exception>(() => model.Run(false));
+
+            Assert.False(File.Exists(model.ResultFileName));
         }
 
         [Theory]
@@ -139,18 +152,20 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations.Tests
         }
 
         [Fact]
-        public void ComputingItsScenarioComputesMissingCriticalityAndPipeBreakResults()
+        public void ComputingItsScenarioComputesMissingCriticalityAndPipeBreakResultsOfTheirOwnScenario()
         {
             TestModel model = new TestModel();
             foreach (string engine in new[] { "PipeBreakNumericalEngine", "SegmentationEngine", "CriticalityNumericalEngine" })
             {
                 model.DataSet.EngineIDs("computed", engine).Clear();
             }
+            // Its own scenario 12 has pipe break results; rows 0 and 1 name scenario 10, which has none.
+            model.DataSet.EngineIDs("computed", "PipeBreakNumericalEngine").Add(12);
 
             using (HydraulicRiskScoreEngine engine = new HydraulicRiskScoreEngine(TestModel.MainScoreID, model.DataSet, new NullProgressIndicator()))
             {
-                Assert.True(engine.ComputeAspectScenario(PipeAssetPlannerConstants.HydraulicRiskAspectID, TestModel.ScenarioID, "Fire flow"));
-                Assert.True(engine.HasResults(TestModel.ScenarioID));
+                Assert.True(engine.ComputeAspectScenario(PipeAssetPlannerConstants.HydraulicRiskAspectID, 12, "Extended period"));
+                Assert.True(engine.HasResults(12));
             }
         }
     }

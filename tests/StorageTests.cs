@@ -20,16 +20,16 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations.Tests
 
         public StorageTests()
         {
-            // Pipe 1 and 2 with pipe break scores, and their totals, as the runner adds them.
+            // Pipe 1 and 2 with their totals, then their pipe break scores: the totals' single block comes first.
             IMainScoreResultsHeader header = new PipeAssetPlannerResultsHeaderStorageElement(
                 StringLibrary.MainScoreResultsHeader, Constants.DefaultStorageElementIDs.ResultsHeaderID);
             IMainScoreResultsStorageElement output = new PipeAssetPlannerResultsStorageElement(null, ScenarioID, header);
             header.AddPipeID(1);
             header.AddPipeID(2);
-            AddScores(output, PipeAssetPlannerConstants.PipeBreakAspectID, 1, 0.5, 0.4, 25);
-            AddScores(output, PipeAssetPlannerConstants.PipeBreakAspectID, 2, 2.0, 0.4, 100);
             AddScores(output, PipeAssetPlannerConstants.TotalPipeScore, 1, double.NaN, double.NaN, double.NaN, 10);
             AddScores(output, PipeAssetPlannerConstants.TotalPipeScore, 2, double.NaN, double.NaN, double.NaN, 40);
+            AddScores(output, PipeAssetPlannerConstants.PipeBreakAspectID, 1, 0.5, 0.4, 25);
+            AddScores(output, PipeAssetPlannerConstants.PipeBreakAspectID, 2, 2.0, 0.4, 100);
             output.PrepareForWrite();
 
             IStorageFile storageFile = new BinaryStorageFileBase(StringLibrary.MainScoreStorageFile, m_fileName);

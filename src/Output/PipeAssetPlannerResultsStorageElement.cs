@@ -416,9 +416,15 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations.Output
             {
                 return -1;
             }
-            //Scores are stored as floats, so if we have "x" aspect types, 
-            //each of which has "y" pipe Ids, then we have "x" * 3 * "y" floats
-            return aspectTypeIndex * (Header.PipeIDs.Count * STANDARDFIELDCOUNT) * StoredSize.OfFloat;
+            //Scores are stored as floats, so each aspect type before this one holds 3 * "y" floats
+            //for "y" pipe Ids, and the total pipe score holds 1 * "y"
+            long offset = 0;
+            for (int i = 0; i < aspectTypeIndex; i++)
+            {
+                int fieldCount = Header.AspectTypeIDs[i] == PipeAssetPlannerConstants.TotalPipeScore ? TOTALSCOREFIELDCOUNT : STANDARDFIELDCOUNT;
+                offset += Header.PipeIDs.Count * fieldCount * StoredSize.OfFloat;
+            }
+            return offset;
         }
 
         private long GetFieldTypeOffset(int aspectTypeID)
@@ -465,6 +471,10 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations.Output
 
             //Offset to our aspects score data
             offset += GetAspectTypeOffset(aspectTypeID);
+            if (!IsValid(offset))
+            {
+                return;
+            }
 
             //Get our field type offset so we know where to read
             offset += GetFieldTypeOffset(aspectTypeID);
