@@ -318,7 +318,6 @@ namespace Syrofen.Water.PipeRenewalPlanner.Calculations
                 // the finally block from writing partial results.
                 if (!isValidating)
                 {
-                    isProperlyCalcuated = false;
                     throw;
                 }
             }
